@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
@@ -13,7 +14,8 @@ namespace ControlDesk.Client;
 /// </summary>
 internal static class Program
 {
-    const string Usage = "usage: request ORIGIN METHOD PATH [JSON] | download ORIGIN URL FILE MAX_BYTES";
+    const string Usage = "usage: request ORIGIN METHOD PATH [JSON] | download ORIGIN URL FILE MAX_BYTES" +
+        " | draft-save KEY VALUE | draft-load KEY";
     static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     static Task<int> Main(string[] args) => RunAsync(args, Console.Out, Console.Error);
@@ -41,6 +43,13 @@ internal static class Program
                             file, long.Parse(maxBytes), CancellationToken.None, error.WriteLine);
                         output.WriteLine($"{sha256} {bytes}");
                     }
+                    return 0;
+                case ["draft-save", var key, .. var value] when value.Length <= 1:
+                    BridgeDraftStore.Save(BridgeDraftStore.DefaultFolder, key, value.FirstOrDefault());
+                    return 0;
+                case ["draft-load", var key]:
+                    if (BridgeDraftStore.Load(BridgeDraftStore.DefaultFolder, key) is string saved)
+                        output.WriteLine(saved);
                     return 0;
                 default:
                     error.WriteLine(Usage);
